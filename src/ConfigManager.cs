@@ -198,7 +198,7 @@ namespace Settings_Fenriro
                 screenWidth = screenWidth > 0 ? screenWidth : 1920;
                 screenHeight = screenHeight > 0 ? screenHeight : 1080;
                 SaveRTSPConfig("rtsp/config.xml", ServerIp, 554, Login, Password, Encoder, screenWidth, screenHeight, Framerate, Bitrate);
-                SaveRTSPConfig("sub/config.xml", ServerIp, 8554, Login, Password, Encoder, 704, 576, 10, 256);
+                SaveRTSPConfig("sub/config.xml", ServerIp, 8554, Login, Password, "H264", 704, 576, 10, 256);
             }
             /// <summary>
             /// Resets the properties that feed the RTSP files to factory values and writes all

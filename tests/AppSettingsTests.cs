@@ -67,12 +67,13 @@ namespace Settings.Tests
         }
 
         [Fact]
-        public void SaveToFileWritesH265AndFallsBackTo1920x1080ForTheMainStream()
+        public void SaveToFileWritesH265ForTheMainStreamOnlyAndFallsBackTo1920x1080()
         {
             Saved("10.1.2.3", "H265", "", " ");
 
             Assert.Equal("Main", Read("onvif/config.xml", "h265_profile"));
             Assert.Equal(new[] { "H265", "1920", "1080" }, new[] { "codec", "width", "height" }.Select(name => Read("rtsp/config.xml", name)));
+            Assert.Equal("H264", Read("sub/config.xml", "codec"));
         }
 
         [Fact]
