@@ -201,10 +201,8 @@ namespace Settings_Fenriro
                 SaveRTSPConfig("sub/config.xml", ServerIp, 8554, Login, Password, "H264", 704, 576, 10, 256);
             }
             /// <summary>
-            /// Resets the properties that feed the RTSP files to factory values and writes all
-            /// three files. Only ServerIp is stored on the object; the other defaults go straight
-            /// to disk, so the in-memory Login, Encoder and the rest keep their old values until
-            /// the file is loaded again.
+            /// Writes factory values to all three files, then loads the main config back, so
+            /// that every property holds the defaults that are now on disk.
             /// </summary>
             public void RestoreDefaults(string filePath)
             {
@@ -332,6 +330,7 @@ namespace Settings_Fenriro
                 {
                     configElement.Save(writer);
                 }
+                LoadFromFile(filePath);
             }
 
             /// <summary>

@@ -120,9 +120,11 @@ namespace Settings.Tests
         {
             Saved(serverIp, "H265", "1280", "720");
 
-            new ConfigManager.AppSettings().CreateConfig();
+            ConfigManager.AppSettings settings = new ConfigManager.AppSettings();
+            settings.CreateConfig();
 
             Assert.Equal(new[] { machineIp, "admin", "H264" }, new[] { "server_ip", "username", "encoding" }.Select(name => Read("onvif/config.xml", name)));
+            Assert.Equal(new[] { machineIp, $"rtsp://{machineIp}/screenlive", "admin", "H264" }, new[] { settings.ServerIp, settings.StreamURI, settings.Login, settings.Encoder });
         }
 
         [Fact]
