@@ -20,10 +20,6 @@ namespace Example
             }
 
             ConfigManager.AppSettings settings = new ConfigManager.AppSettings();
-            if (!File.Exists("onvif/config.xml"))
-            {
-                settings.RestoreDefaults("onvif/config.xml");
-            }
             settings.CreateConfig();
             Print(settings);
 

@@ -335,11 +335,16 @@ namespace Settings_Fenriro
 
             /// <summary>
             /// Loads onvif/config.xml, then falls back to defaults if the saved address is
-            /// unusable. A missing or malformed file makes LoadFromFile throw before any defaults
-            /// are written.
+            /// unusable. A missing file, as on the first start, is written with the defaults; a
+            /// malformed one makes LoadFromFile throw before any defaults are written.
             /// </summary>
             public void CreateConfig()
             {
+                if (!File.Exists(@"onvif/config.xml"))
+                {
+                    RestoreDefaults(@"onvif/config.xml");
+                    return;
+                }
                 LoadFromFile(@"onvif/config.xml");
                 // Defaults are restored when the saved address is empty or no longer among the
                 // machine's local addresses. A config copied from another host, or one left over

@@ -116,21 +116,19 @@ namespace Settings.Tests
         [Theory]
         [InlineData("")]
         [InlineData("203.0.113.9")]
-        public void CreateConfigRestoresDefaultsForAnAddressNotOfThisMachine(string serverIp)
+        [InlineData(null)]
+        public void CreateConfigRestoresDefaultsForAnAddressNotOfThisMachineOrNoConfig(string serverIp)
         {
-            Saved(serverIp, "H265", "1280", "720");
+            if (serverIp != null)
+            {
+                Saved(serverIp, "H265", "1280", "720");
+            }
 
             ConfigManager.AppSettings settings = new ConfigManager.AppSettings();
             settings.CreateConfig();
 
             Assert.Equal(new[] { machineIp, "admin", "H264" }, new[] { "server_ip", "username", "encoding" }.Select(name => Read("onvif/config.xml", name)));
             Assert.Equal(new[] { machineIp, $"rtsp://{machineIp}/screenlive", "admin", "H264" }, new[] { settings.ServerIp, settings.StreamURI, settings.Login, settings.Encoder });
-        }
-
-        [Fact]
-        public void CreateConfigWithoutAConfigThrows()
-        {
-            Assert.Throws<FileNotFoundException>(() => new ConfigManager.AppSettings().CreateConfig());
         }
 
         [Fact]
