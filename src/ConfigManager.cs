@@ -209,7 +209,7 @@ namespace Settings_Fenriro
                 // The first local address is taken, or loopback when there is none. With loopback,
                 // the check in CreateConfig can fail again on the next start, depending on what
                 // GetLocalIPAddresses returns.
-                ServerIp = HardwareInfo.GetLocalIPAddresses().FirstOrDefault<string>() ?? "127.0.0.1";
+                ServerIp = HardwareInfo.GetLocalIPAddresses().FirstOrDefault() ?? "127.0.0.1";
 
                 // When the reported size is not a number, 1920x1080 is used, but the profiles
                 // below still write the raw strings from HardwareInfo. So the main config and the
@@ -324,7 +324,7 @@ namespace Settings_Fenriro
                     IndentChars = "\t",
                     NewLineOnAttributes = false,
                     OmitXmlDeclaration = false,
-                    Encoding = new System.Text.UTF8Encoding(false)
+                    Encoding = new UTF8Encoding(false)
                 };
                 using (XmlWriter writer = XmlWriter.Create(filePath, settings))
                 {
@@ -408,7 +408,7 @@ namespace Settings_Fenriro
                     IndentChars = "\t",
                     NewLineOnAttributes = false,
                     OmitXmlDeclaration = false,
-                    Encoding = new System.Text.UTF8Encoding(false)
+                    Encoding = new UTF8Encoding(false)
                 };
                 using (XmlWriter writer = XmlWriter.Create(filePath, settings))
                 {
