@@ -58,13 +58,13 @@ namespace Settings_Fenriro
             /// </summary>
             public void SaveToFile(string filePath)
             {
-                XElement encoding;
+                XElement videoEncoder;
                 // Any encoder value other than "H265" falls into the H264 branch, and that
                 // includes null. The encoding element still carries the raw Encoder value either
                 // way.
                 if (Encoder == "H265")
                 {
-                    encoding = new XElement("video_encoder",
+                    videoEncoder = new XElement("video_encoder",
                                     new XElement("width", ScreenWidth),
                                     new XElement("height", ScreenHeight),
                                     new XElement("quality", 20),
@@ -81,7 +81,7 @@ namespace Settings_Fenriro
                 }
                 else
                 {
-                    encoding = new XElement("video_encoder",
+                    videoEncoder = new XElement("video_encoder",
                                     new XElement("width", ScreenWidth),
                                     new XElement("height", ScreenHeight),
                                     new XElement("quality", 20),
@@ -102,7 +102,7 @@ namespace Settings_Fenriro
                         new XElement("width", ScreenWidth),
                         new XElement("height", ScreenHeight)
                     ),
-                        encoding,
+                        videoEncoder,
                     new XElement("stream_uri", new XAttribute("append_params", 1), $"rtsp://{ ServerIp }/screenlive")
                 );
 
